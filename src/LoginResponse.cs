@@ -1,0 +1,80 @@
+using System;
+					using System.Collections.Generic;
+					using System.Linq;
+
+					namespace TordaZo
+					{
+						class Account
+						{
+							public String name;
+							public String username;
+							public String birthday;
+							public String country_iso;
+							public String group_id;
+							public String active;
+							public String created_at;
+							public String updated_at;
+							public String last_login;
+							public String is_premium;
+						}
+
+						class Config
+						{
+							public String secret;
+							public Server[] servers;
+						}
+
+						class LoginResponse
+						{
+							public String status;
+							public String sessionId;
+							public Config config;
+							public Account account;
+							public planInUse planInUse;
+							public Plans plans;
+							public Discount discount;
+							public Server[] servers;
+							public Server[] premiumServers;
+							public int expire;
+							public int maxSimultaneousUse;
+							public int simultaneousUse;
+							public Boolean isPremium() 
+							{
+								// Only the exact string "1" means premium. Account must be set.
+								return account.is_premium == "1";
+							}
+							public Boolean isExpired() 
+							{
+								return expire == 1;
+							}
+							public Boolean isMaxDeviceReached() 
+							{
+								// Reaching the limit counts, e.g. 2 in use of 2 allowed gives
+								// true. It is also true when both are 0.
+								return simultaneousUse >= maxSimultaneousUse;
+							}
+							/// <summary>
+							/// Lists free servers first, then premium ones, keeping duplicates.
+							/// Both arrays must be non-null. Each Server object is tagged in place,
+							/// so the arrays' own entries carry the tier afterwards.
+							/// </summary>
+							public Server[] getTotalServers()
+							{
+								List<Server> servers = new List<Server>();
+								foreach (Server s in this.servers)
+								{
+									s.premium = "0";
+									servers.Add(s);
+								}
+                	
+								foreach (Server s in this.premiumServers)
+								{
+									s.premium = "1";
+									servers.Add(s);
+								}
+                	
+								return servers.ToArray();
+							}
+						}
+
+					}
