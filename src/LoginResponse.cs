@@ -24,6 +24,61 @@ using System;
 							public Server[] servers;
 						}
 
+						class Server
+						{
+							public String title;
+							public String location;
+							public String host;
+							public String premium;
+							public Boolean isPremium()
+							{
+								return premium == "1";
+							}
+						}
+
+						class planInUse
+						{
+							public String expire_date;
+							public String evaulateRemaining()
+							{
+								DateTime expireDate = DateTime.ParseExact(expire_date, "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+								if (expireDate < DateTime.Now)
+								{
+									return "Expired";
+								}
+								return (expireDate - DateTime.Now).Days + " days remaining";
+							}
+						}
+
+						class Plans
+						{
+							public Monthly[] Monthly;
+						}
+
+						class Monthly
+						{
+							public String plan_name;
+							public String plan_title;
+							public String plan_price;
+							public String plan_price_off;
+						}
+
+						class Discount
+						{
+							public String message;
+						}
+
+						class RegisterResponse
+						{
+							public String status;
+							public Boolean recordFound;
+						}
+
+						class ForgotPasswordResponse
+						{
+							public String status;
+						}
+
 						class LoginResponse
 						{
 							public String status;
