@@ -29,14 +29,13 @@ namespace TordaZo
         private Dictionary<String,System.Windows.Controls.RadioButton> controls
             = new Dictionary<string, System.Windows.Controls.RadioButton>();
         private static String appGuid = "c0a76b5a-12ab-45c5-b9d9-d693faa6e7b9";
+        private static Mutex mutex;
 
         [STAThread]
         private Boolean isOpen()
         {
-            using (Mutex mutex = new Mutex(false, appGuid))
-            {
-                return !mutex.WaitOne(0, false);
-            }
+            mutex = new Mutex(false, appGuid);
+            return !mutex.WaitOne(0, false);
         }
 
         public MainWindow()
@@ -109,13 +108,15 @@ namespace TordaZo
 
         private void serialize(Remember rem)
         {
-            Stream stream = File.Open(path + "\\remember.osl", FileMode.Create);
-            System.Runtime.Serialization.DataContractSerializer serializer = new
-            System.Runtime.Serialization.DataContractSerializer(typeof(Remember));
-            rem.password = Crypto.EncryptStringAES(rem.password, "YOUR_STORAGE_KEY");
-            serializer.WriteObject(stream, rem);
-            rem.password = Crypto.DecryptStringAES(rem.password, "YOUR_STORAGE_KEY");
-            stream.Close();
+            using (Stream stream = File.Open(path + "\\remember.osl", FileMode.Create))
+            {
+                System.Runtime.Serialization.DataContractSerializer serializer = new
+                System.Runtime.Serialization.DataContractSerializer(typeof(Remember));
+                rem.password = Crypto.EncryptStringAES(rem.password, "YOUR_STORAGE_KEY");
+                serializer.WriteObject(stream, rem);
+                rem.password = Crypto.DecryptStringAES(rem.password, "YOUR_STORAGE_KEY");
+                stream.Close();
+            }
         }
 
         private Remember deSerialize()
@@ -123,11 +124,13 @@ namespace TordaZo
             try
             {
                 Remember rem = null;
-                Stream stream = File.Open(path + "\\remember.osl", FileMode.Open);
-                System.Runtime.Serialization.DataContractSerializer serializer = new
-                System.Runtime.Serialization.DataContractSerializer(typeof(Remember));
-                rem = (Remember)serializer.ReadObject(stream);
-                stream.Close();
+                using (Stream stream = File.Open(path + "\\remember.osl", FileMode.Open))
+                {
+                    System.Runtime.Serialization.DataContractSerializer serializer = new
+                    System.Runtime.Serialization.DataContractSerializer(typeof(Remember));
+                    rem = (Remember)serializer.ReadObject(stream);
+                    stream.Close();
+                }
                 rem.password = Crypto.DecryptStringAES(rem.password, "YOUR_STORAGE_KEY");
                 return rem;
             }
@@ -354,6 +357,10 @@ namespace TordaZo
                 if (registerResponse.recordFound)
                 {
                     this.showMessage("This email address is already taken");
+                }
+                else
+                {
+                    this.showMessage("Registration failed");
                 }
             }
             else
@@ -647,6 +654,11 @@ namespace TordaZo
 
         private void connectToVPN()
         {
+            if (loginResponse == null)
+            {
+                showMessage("Please sign in first");
+                return;
+            }
             if (loginResponse.isExpired())
             {
                 showMessage("Your account has expired");
@@ -658,6 +670,11 @@ namespace TordaZo
                 return;
             }
             Server selectedServer = this.getSelectedServer();
+            if (selectedServer == null)
+            {
+                showMessage("Please select a server");
+                return;
+            }
             if (!loginResponse.isPremium() && selectedServer.isPremium())
             {
                 showMessage("You need to upgrade for connecting to premium servers");
@@ -904,13 +921,15 @@ namespace TordaZo
                 AppPath = AppPath.Replace(".vshost", "");
             }
             string AppName = "VPN in Touch";
-            RegistryKey rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
-            if (runOnStartup)
+            using (RegistryKey rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true))
             {
-                rk.SetValue(AppName, AppPath);
-                return;
+                if (runOnStartup)
+                {
+                    rk.SetValue(AppName, AppPath);
+                    return;
+                }
+                rk.DeleteValue(AppName, false);
             }
-            rk.DeleteValue(AppName, false);
         }
 
         private void goToInvitePage(object sender, RoutedEventArgs e)
