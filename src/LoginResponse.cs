@@ -39,7 +39,7 @@ using System;
 						class planInUse
 						{
 							public String expire_date;
-							public String evaulateRemaining()
+							public String evaluateRemaining()
 							{
 								DateTime expireDate = DateTime.ParseExact(expire_date, "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
 								if (expireDate < DateTime.Now)

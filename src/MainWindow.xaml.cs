@@ -65,7 +65,7 @@ namespace TordaZo
             {
                 username.Text = remember.username;
                 password.Password = remember.password;
-                startLogingIn();
+                startLoggingIn();
             }
         }
 
@@ -172,10 +172,10 @@ namespace TordaZo
 
         private void signIn_Click(object sender, RoutedEventArgs e)
         {
-            startLogingIn();
+            startLoggingIn();
         }
 
-        private void startLogingIn()
+        private void startLoggingIn()
         {
             String postData = "";
             string username = this.username.Text;
@@ -240,7 +240,7 @@ namespace TordaZo
             thread.Start();
         }
 
-        private void startSubmiting()
+        private void startSubmitting()
         {
             String postData = "";
             string username = forgotUsername.Text;
@@ -379,7 +379,7 @@ namespace TordaZo
             this.password.Password = this.registerPassword.Password;
             this.registerUsername.Text = "";
             this.registerPassword.Password = "";
-            this.startLogingIn();
+            this.startLoggingIn();
         }
 
         private void goToMainContainer()
@@ -407,7 +407,7 @@ namespace TordaZo
         }
         private void setRemaining(planInUse planInUse)
         {
-            this.remaining.Text = planInUse.evaulateRemaining();
+            this.remaining.Text = planInUse.evaluateRemaining();
         }
         private void setUsername(String username)
         {
@@ -542,7 +542,7 @@ namespace TordaZo
             }
         }
 
-        private Border createPlanBox(Monthly monthly,Boolean isDefaul)
+        private Border createPlanBox(Monthly monthly,Boolean isDefault)
         {
             Border planContainer = new Border();
             planContainer.BorderThickness = new Thickness(0, 0, 0, 1);
@@ -555,7 +555,7 @@ namespace TordaZo
             System.Windows.Controls.RadioButton planRadioButton = new System.Windows.Controls.RadioButton();
             this.controls.Add("plan" + this.planIndex,planRadioButton);
             this.planIndex++;
-            if (isDefaul)
+            if (isDefault)
             {
                 planRadioButton.IsChecked = true;
             }
@@ -882,7 +882,7 @@ namespace TordaZo
 
         private void submit_Click(object sender, RoutedEventArgs e)
         {
-            startSubmiting();
+            startSubmitting();
         }
 
         private void startingPagesContainer_MouseDown(object sender, MouseButtonEventArgs e)
@@ -961,7 +961,7 @@ namespace TordaZo
             {
                 return;
             }
-            startLogingIn();
+            startLoggingIn();
         }
 
         private void signUpContainer_KeyUp(object sender, KeyEventArgs e)
@@ -979,7 +979,7 @@ namespace TordaZo
             {
                 return;
             }
-            startSubmiting();
+            startSubmitting();
         }
 
         private Monthly getSelectedPlan()

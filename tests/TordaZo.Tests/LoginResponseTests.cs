@@ -11,7 +11,7 @@ namespace TordaZo.Tests
             planInUse plan = new planInUse();
             plan.expire_date = DateTime.Now.AddMinutes(-1).ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
 
-            Assert.Equal("Expired", plan.evaulateRemaining());
+            Assert.Equal("Expired", plan.evaluateRemaining());
         }
 
         [Fact]

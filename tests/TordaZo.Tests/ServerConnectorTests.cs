@@ -83,7 +83,7 @@ namespace TordaZo.Tests
             Assert.False(response.isPremium());
             Assert.False(response.isExpired());
             Assert.False(response.isMaxDeviceReached());
-            Assert.Equal("29 days remaining", response.planInUse.evaulateRemaining());
+            Assert.Equal("29 days remaining", response.planInUse.evaluateRemaining());
             Assert.True(response.plans.Monthly.Length >= 2);
         }
 
