@@ -320,12 +320,7 @@ namespace TordaZo
         private bool checkEmail(string EmailAddress)
         {
             string strRegex = @"^([0-9a-zA-Z]([-.\w]*[0-9a-zA-Z])*@([0-9a-zA-Z][-\w]*[0-9a-zA-Z]\.)+[a-zA-Z]{2,9})$";
-            bool valid = System.Text.RegularExpressions.Regex.IsMatch(EmailAddress, strRegex);
-
-            if (valid)
-                return true;
-            else
-                return false;
+            return System.Text.RegularExpressions.Regex.IsMatch(EmailAddress, strRegex);
         }
 
         private void handleForgotPasswordResponse(ForgotPasswordResponse forgotPasswordResponse)
@@ -436,8 +431,7 @@ namespace TordaZo
             {
                 this.addToServers(server);
             }
-            Boolean isEnable = this.setSelectedServer();
-            if (!isEnable)
+            if (!this.setSelectedServer())
             {
                 this.setDefaultServer(servers);
             }
@@ -781,8 +775,7 @@ namespace TordaZo
 
         private void setConnectionStatusImage(string imagePath)
         {
-            ImageSource iconBitmapImage = new BitmapImage(new Uri(imagePath, UriKind.RelativeOrAbsolute));
-            connectionStatusImage.Source = iconBitmapImage;
+            connectionStatusImage.Source = new BitmapImage(new Uri(imagePath, UriKind.RelativeOrAbsolute));
         }
 
         private void setConnectionStatusText(string text)
@@ -1016,20 +1009,18 @@ namespace TordaZo
 
         }
 
-        public string sha512(string PasswordSHA512)
+        public string sha512(string password)
         {
 
             System.Security.Cryptography.SHA512Managed HashTool = new System.Security.Cryptography.SHA512Managed();
 
-            Byte[] PasswordAsByte = System.Text.Encoding.UTF8.GetBytes(string.Concat(PasswordSHA512, "YOUR_TOKEN_SALT"));
+            Byte[] PasswordAsByte = System.Text.Encoding.UTF8.GetBytes(string.Concat(password, "YOUR_TOKEN_SALT"));
 
-            Byte[] EncryptedBytes = HashTool.ComputeHash(PasswordAsByte);
+            Byte[] hashBytes = HashTool.ComputeHash(PasswordAsByte);
 
             HashTool.Clear();
 
-            string mySHA512 = System.BitConverter.ToString(EncryptedBytes).Replace("-", "").ToLower();
-
-            return mySHA512;
+            return System.BitConverter.ToString(hashBytes).Replace("-", "").ToLower();
 
         }
 
