@@ -115,7 +115,6 @@ namespace TordaZo
                 rem.password = Crypto.EncryptStringAES(rem.password, "YOUR_STORAGE_KEY");
                 serializer.WriteObject(stream, rem);
                 rem.password = Crypto.DecryptStringAES(rem.password, "YOUR_STORAGE_KEY");
-                stream.Close();
             }
         }
 
@@ -129,7 +128,6 @@ namespace TordaZo
                     System.Runtime.Serialization.DataContractSerializer serializer = new
                     System.Runtime.Serialization.DataContractSerializer(typeof(Remember));
                     rem = (Remember)serializer.ReadObject(stream);
-                    stream.Close();
                 }
                 rem.password = Crypto.DecryptStringAES(rem.password, "YOUR_STORAGE_KEY");
                 return rem;
